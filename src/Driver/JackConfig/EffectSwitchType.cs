@@ -1,0 +1,9 @@
+namespace ElmeZa.UI.Driver.JackConfig
+{
+    public enum EffectSwitchType
+    {
+        Regular,
+        MagicVoice2,
+        RecordingEffect
+    }
+}
