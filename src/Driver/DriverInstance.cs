@@ -6,6 +6,7 @@ using Cmedia.CmHidra;
 using Cmedia.XearSDK;
 using ElmeZa.UI.Driver.DeviceInfo;
 using ElmeZa.UI.Driver.JackConfig;
+using ElmeZa.UI.Driver.Profiles;
 using ElmeZa.UI.Driver.Settings;
 using ElmeZa.UI.Helpers;
 using Newtonsoft.Json;
@@ -57,6 +58,16 @@ namespace ElmeZa.UI.Driver
         /// </summary>
         public byte DeviceStatus { get; private set; }
 
+        /// <summary>
+        /// The hot keys read by the last LoadHotKey.
+        /// </summary>
+        public List<HotKeySetting> HotKeyList { get; private set; } = new List<HotKeySetting>();
+
+        /// <summary>
+        /// The folder of the auto switch entries' icons.
+        /// </summary>
+        public string AutoSwitchIconFolder { get; }
+
         private readonly string userDataFile;
         private readonly object dataLock = new object();
         private readonly UserData userData;
@@ -70,6 +81,7 @@ namespace ElmeZa.UI.Driver
         internal DriverInstance(string dataFolder)
         {
             userDataFile = Path.Combine(dataFolder, "UserData.json");
+            AutoSwitchIconFolder = Path.Combine(dataFolder, "AutoSwitchIcons");
             iniMagicVoice2 = new IniFileHelper(Path.Combine(dataFolder, "MagicVoice2.ini"));
             iniRecordingEffect = new IniFileHelper(Path.Combine(dataFolder, "RecordingEffect.ini"));
 
@@ -160,6 +172,203 @@ namespace ElmeZa.UI.Driver
                 userData.DisableMainGuide = isDisable;
                 SaveUserData();
             }
+        }
+
+        public string LoadLanguage()
+        {
+            lock (dataLock)
+            {
+                return userData.Language;
+            }
+        }
+
+        public void SaveLanguage(string language)
+        {
+            lock (dataLock)
+            {
+                userData.Language = language;
+                SaveUserData();
+            }
+        }
+
+        /// <summary>
+        /// Reads the hot keys into HotKeyList and says whether there are any.
+        /// </summary>
+        public bool LoadHotKey()
+        {
+            lock (dataLock)
+            {
+                HotKeyList = new List<HotKeySetting>(userData.HotKeys);
+                return HotKeyList.Count > 0;
+            }
+        }
+        #endregion
+
+        #region Profiles
+        public List<string> GetProfileNames()
+        {
+            lock (dataLock)
+            {
+                return userData.Profiles.ConvertAll(x => x.Name);
+            }
+        }
+
+        public string CurrentProfileName
+        {
+            get { lock (dataLock) return userData.CurrentProfile; }
+        }
+
+        public bool IsCurrentProfileChanged
+        {
+            get { lock (dataLock) return userData.CurrentProfileChanged; }
+        }
+
+        /// <summary>
+        /// Saves the current values of every endpoint under name, which becomes the current profile.
+        /// </summary>
+        public void SaveProfile(string name)
+        {
+            var profile = new ProfileData { Name = name };
+            foreach (var jack in GetDeviceList())
+            {
+                var values = new Dictionary<string, int>();
+                foreach (string key in GetTableKeys(jack))
+                {
+                    if (XearSdkService.GetProperty(jack.audEndptUID, key, out int value))
+                    {
+                        values[key] = value;
+                    }
+                }
+                profile.Values[jack.instanceID] = values;
+            }
+            lock (dataLock)
+            {
+                userData.Profiles.RemoveAll(x => x.Name == name);
+                userData.Profiles.Add(profile);
+                userData.CurrentProfile = name;
+                userData.CurrentProfileChanged = false;
+                SaveUserData();
+            }
+        }
+
+        public void DeleteProfile(string name)
+        {
+            lock (dataLock)
+            {
+                userData.Profiles.RemoveAll(x => x.Name == name);
+                if (userData.CurrentProfile == name)
+                {
+                    userData.CurrentProfile = null;
+                    userData.CurrentProfileChanged = false;
+                }
+                SaveUserData();
+            }
+        }
+
+        /// <summary>
+        /// Applies the profile to the endpoints present and makes it current. False for an unknown
+        /// name.
+        /// </summary>
+        public bool ProfileChanged(string name)
+        {
+            ProfileData profile;
+            lock (dataLock)
+            {
+                profile = userData.Profiles.Find(x => x.Name == name);
+                if (profile == null) return false;
+                userData.CurrentProfile = name;
+                userData.CurrentProfileChanged = false;
+                SaveUserData();
+            }
+            LogHelper.Info($"Profile changed: {name}");
+            foreach (var jack in GetDeviceList())
+            {
+                if (!profile.Values.TryGetValue(jack.instanceID, out var values)) continue;
+                foreach (var item in values)
+                {
+                    if (XearSdkService.SetProperty(jack.audEndptUID, item.Key, item.Value))
+                    {
+                        SetHIDStatusByAudioUid(jack.audEndptUID, item.Key, (byte)item.Value);
+                    }
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// True when prop is a table property of the endpoint whose value now differs from the
+        /// current profile, which is then marked changed.
+        /// </summary>
+        public bool CheckProfileChanged(Guid audioUid, string prop)
+        {
+            JackDeviceInfo jack = FindJack(audioUid);
+            if (jack == null || !GetTableKeys(jack).Contains(prop)) return false;
+            if (!XearSdkService.GetProperty(audioUid, prop, out int value)) return false;
+
+            lock (dataLock)
+            {
+                ProfileData profile = userData.Profiles.Find(x => x.Name == userData.CurrentProfile);
+                if (profile == null
+                    || !profile.Values.TryGetValue(jack.instanceID, out var values)
+                    || !values.TryGetValue(prop, out int saved)
+                    || saved == value)
+                {
+                    return false;
+                }
+                userData.CurrentProfileChanged = true;
+                SaveUserData();
+                return true;
+            }
+        }
+
+        private static List<string> GetTableKeys(JackDeviceInfo jack)
+        {
+            var keys = new List<string>();
+            foreach (var category in jack.licenseCategoryList)
+            {
+                string key = JackPropertyTable.GetKey(jack.dataFlow, category);
+                if (key != null) keys.Add(key);
+            }
+            return keys;
+        }
+        #endregion
+
+        #region Auto switch
+        public List<AutoSwitchTemplate> AutoSwitchCollection
+        {
+            get { lock (dataLock) return new List<AutoSwitchTemplate>(userData.AutoSwitch); }
+        }
+
+        /// <summary>
+        /// Saves a new entry, or an entry of AutoSwitchCollection that was edited.
+        /// </summary>
+        public void SaveAutoSwitchConfig(AutoSwitchTemplate template)
+        {
+            lock (dataLock)
+            {
+                if (!userData.AutoSwitch.Contains(template))
+                {
+                    userData.AutoSwitch.Add(template);
+                }
+                SaveUserData();
+            }
+        }
+
+        public void DeleteAutoSwitchConfig(AutoSwitchTemplate template)
+        {
+            lock (dataLock)
+            {
+                userData.AutoSwitch.Remove(template);
+                SaveUserData();
+            }
+        }
+
+        /// <summary>
+        /// The full path of the icon file in the icon folder.
+        /// </summary>
+        public string LoadAutoSwitchIcon(string icon)
+        {
+            return Path.Combine(AutoSwitchIconFolder, icon ?? "");
         }
         #endregion
 
@@ -275,13 +484,9 @@ namespace ElmeZa.UI.Driver
             }
             foreach (var jack in FindJacksByHID(hidUid))
             {
-                foreach (var category in jack.licenseCategoryList)
+                foreach (string key in GetTableKeys(jack))
                 {
-                    string key = JackPropertyTable.GetKey(jack.dataFlow, category);
-                    if (key != null)
-                    {
-                        XearSdkService.SetProperty(jack.audEndptUID, key, (status >> JackPropertyTable.GetBit(key)) & 1);
-                    }
+                    XearSdkService.SetProperty(jack.audEndptUID, key, (status >> JackPropertyTable.GetBit(key)) & 1);
                 }
             }
         }
