@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 
-using Zalrerel.XearSDK;
+using Cmedia.XearSDK;
 
 using ElmeZa.UI.Driver;
 using ElmeZa.UI.Driver.JackConfig;
