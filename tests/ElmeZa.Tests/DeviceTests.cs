@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Cmedia.CmHidra;
+using Cmedia.XearSDK;
+using ElmeZa.UI.Helpers;
 using ElmeZa.UI.Driver.Settings;
 using Xunit;
 
@@ -111,6 +113,40 @@ namespace ElmeZa.Tests
 
                 Assert.Equal(0, Property(driver, TestDevices.Render, "HeadTracking_OrientationYaw"));
                 Assert.Equal(30, Property(driver, TestDevices.Other, "HeadTracking_OrientationYaw"));
+            }
+        }
+
+        [Fact]
+        public void PropertyKeyNamesFollowTheTable()
+        {
+            using (var devices = new TestDevices())
+            {
+                var driver = devices.NewDriver();
+                string key = null;
+                driver.GetPropertyKeyName(CmDataFlow.CDF_Render, CmLicenseCategory.CLC_Equalizer10Bands, ref key);
+                Assert.Equal("Enable_EQ10_GFX", key);
+                driver.GetPropertyKeyName(CmDataFlow.CDF_Capture, CmLicenseCategory.CLC_Equalizer10Bands, ref key);
+                Assert.Equal("Enable_MIC_EQ10_GFX", key);
+                driver.GetPropertyKeyName(CmDataFlow.CDF_Capture, CmLicenseCategory.CLC_REC_Effect, ref key);
+                Assert.Equal("Enable_MIC_EQ10_GFX", key);
+            }
+        }
+
+        [Fact]
+        public void IniSectionComesFromTheKeysBeforeTheFirstSection()
+        {
+            using (var devices = new TestDevices())
+            {
+                string path = System.IO.Path.Combine(devices.Folder, "MagicVoice2.ini");
+                Assert.Equal("Settings", new IniFileHelper(path).ReadString("ProfileName", "Settings", null));
+
+                System.IO.File.WriteAllText(path, "ProfileName = Custom\n[Settings]\nLastTarget=Man\n; note\n[Custom]\nLastTarget = Cartoon\n");
+                var ini = new IniFileHelper(path);
+                string section = ini.ReadString("ProfileName", "Settings", null);
+                Assert.Equal("Custom", section);
+                Assert.Equal("Cartoon", ini.ReadString("LastTarget", "", section));
+                Assert.Equal("Man", ini.ReadString("LastTarget", "", "Settings"));
+                Assert.Equal("", ini.ReadString("LastTarget", "", null));
             }
         }
 
