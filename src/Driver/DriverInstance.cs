@@ -315,8 +315,11 @@ namespace ElmeZa.UI.Driver
                 {
                     return false;
                 }
-                userData.CurrentProfileChanged = true;
-                SaveUserData();
+                if (!userData.CurrentProfileChanged)
+                {
+                    userData.CurrentProfileChanged = true;
+                    SaveUserData();
+                }
                 return true;
             }
         }
