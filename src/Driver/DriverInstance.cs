@@ -73,7 +73,6 @@ namespace ElmeZa.UI.Driver
         private readonly UserData userData;
         private List<JackDeviceInfo> deviceList = new List<JackDeviceInfo>();
         private List<HIDDeviceInfo> hidDeviceList = new List<HIDDeviceInfo>();
-        private readonly Dictionary<Guid, byte> hidStatus = new Dictionary<Guid, byte>();
         private readonly Dictionary<Guid, (int percentage, int charging)> batteryInfo = new Dictionary<Guid, (int, int)>();
         // Kept so that the delegate handed to the HID library is not collected.
         private CmHidEventCallback hidEventCallback;
@@ -457,8 +456,8 @@ namespace ElmeZa.UI.Driver
 
         #region HID
         /// <summary>
-        /// Sets or clears the property's bit in the status byte of the jack's HID device and writes
-        /// [237, status] to it.
+        /// Writes [237, status] to the jack's HID device: each bit is the SDK's value of that table
+        /// property on the device's jacks, and the property's own bit is value.
         /// </summary>
         public void SetHIDStatusByAudioUid(Guid audioUid, string propertyName, byte value)
         {
@@ -466,14 +465,19 @@ namespace ElmeZa.UI.Driver
             JackDeviceInfo jack = FindJack(audioUid);
             if (bit < 0 || jack == null || jack.HeadTrackingHIDGuid == Guid.Empty) return;
 
-            byte status;
-            lock (dataLock)
+            int status = 0;
+            foreach (var hidJack in FindJacksByHID(jack.HeadTrackingHIDGuid))
             {
-                hidStatus.TryGetValue(jack.HeadTrackingHIDGuid, out status);
-                status = value != 0 ? (byte)(status | (1 << bit)) : (byte)(status & ~(1 << bit));
-                hidStatus[jack.HeadTrackingHIDGuid] = status;
+                foreach (string key in GetTableKeys(hidJack))
+                {
+                    if (XearSdkService.GetProperty(hidJack.audEndptUID, key, out int current) && current != 0)
+                    {
+                        status |= 1 << JackPropertyTable.GetBit(key);
+                    }
+                }
             }
-            HidSdkService.WriteReport(jack.HeadTrackingHIDGuid, new byte[] { reportID_XearHID, status });
+            status = value != 0 ? status | (1 << bit) : status & ~(1 << bit);
+            HidSdkService.WriteReport(jack.HeadTrackingHIDGuid, new byte[] { reportID_XearHID, (byte)status });
         }
 
         /// <summary>
@@ -481,10 +485,6 @@ namespace ElmeZa.UI.Driver
         /// </summary>
         public void OnHID_PropertyChanged(Guid hidUid, byte status)
         {
-            lock (dataLock)
-            {
-                hidStatus[hidUid] = status;
-            }
             foreach (var jack in FindJacksByHID(hidUid))
             {
                 foreach (string key in GetTableKeys(jack))

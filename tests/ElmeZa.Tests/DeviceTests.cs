@@ -62,13 +62,15 @@ namespace ElmeZa.Tests
         [Fact]
         public void HidStatusBitsFollowThePropertiesBothWays()
         {
-            using (var devices = new TestDevices())
+            string eqOn = TestDevices.DefaultDevices.Replace("'instanceID': 'render',", "'instanceID': 'render', 'properties': { 'Enable_EQ10_GFX': 1 },");
+            using (var devices = new TestDevices(eqOn))
             {
                 var driver = devices.NewDriver();
 
+                driver.XearSdkService.SetProperty(TestDevices.Render, "Enable_SPEAKERSHIFTER_LFX", 1);
                 driver.SetHIDStatusByAudioUid(TestDevices.Render, "Enable_SPEAKERSHIFTER_LFX", 1);
-                driver.SetHIDStatusByAudioUid(TestDevices.Capture, "Enable_MIC_EQ10_GFX", 1);
                 Assert.Equal(new byte[] { 237, 0b11 }, CmHidApi.GetLastOutputReport(TestDevices.Hid));
+                driver.XearSdkService.SetProperty(TestDevices.Render, "Enable_SPEAKERSHIFTER_LFX", 0);
                 driver.SetHIDStatusByAudioUid(TestDevices.Render, "Enable_SPEAKERSHIFTER_LFX", 0);
                 Assert.Equal(new byte[] { 237, 0b10 }, CmHidApi.GetLastOutputReport(TestDevices.Hid));
                 driver.SetHIDStatusByAudioUid(TestDevices.Render, "NOT_IN_TABLE", 1);

@@ -51,10 +51,11 @@ namespace ElmeZa.UI.Helpers.Keyboard
 
         private IntPtr HotKeyHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            int index = wParam.ToInt32() - HotKeyIdBase;
-            if (msg == WM_HOTKEY && index >= 0 && index < _hotKeys.Count)
+            if (msg != WM_HOTKEY) return IntPtr.Zero;
+            long index = wParam.ToInt64() - HotKeyIdBase;
+            if (index >= 0 && index < _hotKeys.Count)
             {
-                DriverInstance.getInstance().ProfileChanged(_hotKeys[index].profileName);
+                DriverInstance.getInstance().ProfileChanged(_hotKeys[(int)index].profileName);
                 ((MainWindow)Application.Current.MainWindow).RefreshProfileButton();
                 handled = true;
             }
