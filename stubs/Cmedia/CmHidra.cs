@@ -1,6 +1,7 @@
 // Stand-in for the vendor's HID library (Cmedia.CmHidra), which talks to the devices' HID
 // interfaces. It lists the HID devices of the device file, keeps the last output report of each
-// and reports a device's battery level once the callback is registered.
+// and, when the callback is registered and after each reload of the file, sends each device's
+// battery report and then its inputReports.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -39,6 +40,13 @@ namespace Cmedia.CmHidra
         private static readonly Dictionary<Guid, byte[]> _outputReports = new Dictionary<Guid, byte[]>();
         private static CmHidEventCallback _callback;
         private static IntPtr _userData;
+        // Sends one batch after another, so that reports arrive in order.
+        private static Task _sending = Task.CompletedTask;
+
+        static CmHidApi()
+        {
+            DeviceFile.Reloaded += previous => SendReports();
+        }
 
         public static CmHidDeviceInfo[] GetDevices()
         {
@@ -69,35 +77,45 @@ namespace Cmedia.CmHidra
 
         public static void RegisterCallback(CmHidEventCallback callback, IntPtr userData)
         {
-            List<StubHidDevice> withBattery;
             lock (DeviceFile.Lock)
             {
                 _callback = callback;
                 _userData = userData;
-                withBattery = DeviceFile.Current.hidDevices.Where(d => d.battery.HasValue).ToList();
             }
-            foreach (var device in withBattery)
-                Raise(device.uid, new[] { ReportID, BatteryID, (byte)device.battery.Value, (byte)device.charging });
+            SendReports();
         }
 
-        private static void Raise(Guid devUid, byte[] report)
+        private static void SendReports()
         {
-            CmHidEventCallback callback = _callback;
-            IntPtr userData = _userData;
-            if (callback == null) return;
-            Task.Run(() =>
+            lock (DeviceFile.Lock)
             {
-                IntPtr ptr = Marshal.AllocHGlobal(report.Length);
-                try
+                CmHidEventCallback callback = _callback;
+                IntPtr userData = _userData;
+                if (callback == null) return;
+                var reports = new List<(Guid uid, byte[] report)>();
+                foreach (var device in DeviceFile.Current.hidDevices)
                 {
-                    Marshal.Copy(report, 0, ptr, report.Length);
-                    callback(devUid, CmEventType.CET_InputReport, CmDataType2.Byte, report.Length, ptr, userData);
+                    if (device.battery.HasValue)
+                        reports.Add((device.uid, new[] { ReportID, BatteryID, (byte)device.battery.Value, (byte)device.charging }));
+                    reports.AddRange(device.inputReports.Select(report => (device.uid, report)));
                 }
-                finally
+                _sending = _sending.ContinueWith(_ =>
                 {
-                    Marshal.FreeHGlobal(ptr);
-                }
-            });
+                    foreach (var (uid, report) in reports)
+                    {
+                        IntPtr ptr = Marshal.AllocHGlobal(report.Length);
+                        try
+                        {
+                            Marshal.Copy(report, 0, ptr, report.Length);
+                            callback(uid, CmEventType.CET_InputReport, CmDataType2.Byte, report.Length, ptr, userData);
+                        }
+                        finally
+                        {
+                            Marshal.FreeHGlobal(ptr);
+                        }
+                    }
+                }, TaskScheduler.Default);
+            }
         }
     }
 }

@@ -24,6 +24,7 @@ namespace Cmedia
     {
         public int? battery;
         public int charging;
+        public List<byte[]> inputReports = new List<byte[]>();
     }
 
     internal class StubDevices

@@ -104,7 +104,13 @@ namespace Cmedia.XearSDK
                 foreach (var gone in previous.endpoints.Where(o => current.All(n => n.audEndptUID != o.audEndptUID)))
                     Raise(CmCallbackType.CCT_DeviceState, gone.audEndptUID, (int)CmDeviceState.CDS_NotPresent);
                 foreach (var endpoint in current)
-                    Raise(CmCallbackType.CCT_DeviceState, endpoint.audEndptUID, (int)CmDeviceState.CDS_Active);
+                {
+                    var old = previous.endpoints.FirstOrDefault(o => o.audEndptUID == endpoint.audEndptUID);
+                    if (old == null)
+                        Raise(CmCallbackType.CCT_DeviceState, endpoint.audEndptUID, (int)CmDeviceState.CDS_Active);
+                    if ((old?.isDefault ?? false) != endpoint.isDefault)
+                        Raise(CmCallbackType.CCT_DefaultDevice, endpoint.audEndptUID);
+                }
             };
         }
 
