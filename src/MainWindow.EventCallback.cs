@@ -550,16 +550,21 @@ namespace ElmeZa.UI
         
         private void ProfileChangedDebouncer(Guid audEndptUID, string propertyName)
         {
-            if (profileChangedDebouncer == null)
+            // The timer's Elapsed handler runs on a pool thread, so the list and the timer field
+            // are only touched under this lock.
+            lock (propertyChangedList)
             {
-                profileChangedDebouncer = new Timer(500);
-                profileChangedDebouncer.Elapsed += (s, e) => CheckProfileProperty();
-                profileChangedDebouncer.AutoReset = false;
-            }
+                if (profileChangedDebouncer == null)
+                {
+                    profileChangedDebouncer = new Timer(500);
+                    profileChangedDebouncer.Elapsed += (s, e) => CheckProfileProperty();
+                    profileChangedDebouncer.AutoReset = false;
+                }
 
-            propertyChangedList.Add((audEndptUID, propertyName));
-            profileChangedDebouncer.Stop();
-            profileChangedDebouncer.Start();
+                propertyChangedList.Add((audEndptUID, propertyName));
+                profileChangedDebouncer.Stop();
+                profileChangedDebouncer.Start();
+            }
         }
 
         /// <summary>
@@ -570,22 +575,25 @@ namespace ElmeZa.UI
         private void CheckProfileProperty()
         {
             LogHelper.Trace();
-            profileChangedDebouncer?.Stop();
-            profileChangedDebouncer = null;
-
-            LogHelper.Debug($"propertyChangedList Count: {propertyChangedList.Count}");
-
-            foreach (var item in propertyChangedList)
+            lock (propertyChangedList)
             {
-                LogHelper.Debug($"Check Property Name: {item.propName}");
-                if (DriverInstance.getInstance().CheckProfileChanged(item.audEndptUID, item.propName))
+                profileChangedDebouncer?.Stop();
+                profileChangedDebouncer = null;
+
+                LogHelper.Debug($"propertyChangedList Count: {propertyChangedList.Count}");
+
+                foreach (var item in propertyChangedList)
                 {
-                    RefreshProfileButton();
-                    propertyChangedList.Clear();
-                    break;
+                    LogHelper.Debug($"Check Property Name: {item.propName}");
+                    if (DriverInstance.getInstance().CheckProfileChanged(item.audEndptUID, item.propName))
+                    {
+                        RefreshProfileButton();
+                        propertyChangedList.Clear();
+                        break;
+                    }
                 }
+                propertyChangedList.Clear();
             }
-            propertyChangedList.Clear();
         }
 
         #endregion
@@ -1062,8 +1070,9 @@ namespace ElmeZa.UI
                     {
                         if (process == null) return -3;
 
-                        // WaitForExit has no timeout, so the style is decided only after the tool
-                        // exits.
+                        // The output is drained so a full pipe cannot block the tool. WaitForExit
+                        // has no timeout, so the style is decided only after the tool exits.
+                        process.StandardOutput.ReadToEnd();
                         process.WaitForExit();
                         return process.ExitCode;
                     }

@@ -106,6 +106,8 @@ namespace ElmeZa.UI.EffectControls
 
         private void RadioButton_Mode_Checked(object sender, RoutedEventArgs e)
         {
+            if (_isInitializing)
+                return;
             // Tag 0 is music and Tag 1 is speech, the same mapping RefreshAllControls reads.
             int mode = Convert.ToInt32((sender as RadioButton).Tag);
             _sdkService.SetProperty(_audioUid, propertyName_SmartVolume_Mode, mode);

@@ -314,8 +314,8 @@ namespace ElmeZa.UI.EffectControls
         private void AdvancePlayAll()
         {
             // Runs on a thread-pool thread from the timer. If a stop already cleared _isPlaying,
-            // the sequence ends here.
-            if (System.Threading.Interlocked.Exchange(ref _isPlaying, 0) == 0)
+            // the sequence ends here. Between steps the flag stays set, so a stop still finds it.
+            if (System.Threading.Volatile.Read(ref _isPlaying) == 0)
                 return;
 
             // playAllCount runs from 0 to 7, one step per speaker box. After the eighth step ends,
@@ -327,6 +327,7 @@ namespace ElmeZa.UI.EffectControls
             }
             else // 最終結束
             {
+                System.Threading.Interlocked.Exchange(ref _isPlaying, 0);
                 // This runs off the UI thread, so resetting the controls is queued to the
                 // dispatcher.
                 Dispatcher.BeginInvoke(new Action(() =>

@@ -22,7 +22,9 @@ namespace ElmeZa.UI.EffectControls.HeadTracking
                     device = mmd;
                     break;
                 }
+                mmd.Dispose();
             }
+            enumerator.Dispose();
             if (device == null)
             {
                 Console.WriteLine($"Error: Failed to find the device.");
