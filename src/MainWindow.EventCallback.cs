@@ -496,49 +496,63 @@ namespace ElmeZa.UI
         /// <summary>
         /// Each debouncer is a System.Timers.Timer with AutoReset off and is restarted on every
         /// event, so it fires once, 500 ms after the last event. Elapsed runs on a thread-pool
-        /// thread and nulls the field, so the next event creates a new timer.
+        /// thread and nulls the field, so the next event creates a new timer. The device fields
+        /// are only touched under debouncerLock, since events also arrive on worker threads.
         /// </summary>
+        private readonly object debouncerLock = new object();
         Timer deviceChangedDebouncer;
         Timer defaultDeviceDebouncer;
         Timer profileChangedDebouncer;
 
         private void DeviceChangedDebouncer()
         {
-            if (deviceChangedDebouncer == null)
+            lock (debouncerLock)
             {
-                deviceChangedDebouncer = new Timer(500);
-                deviceChangedDebouncer.Elapsed += (s, e) => RefreshDevice();
-                deviceChangedDebouncer.AutoReset = false;
-            }
+                if (deviceChangedDebouncer == null)
+                {
+                    deviceChangedDebouncer = new Timer(500);
+                    deviceChangedDebouncer.Elapsed += (s, e) => RefreshDevice();
+                    deviceChangedDebouncer.AutoReset = false;
+                }
 
-            deviceChangedDebouncer.Stop();
-            deviceChangedDebouncer.Start();
+                deviceChangedDebouncer.Stop();
+                deviceChangedDebouncer.Start();
+            }
         }
 
         private void RefreshDevice()
         {
-            deviceChangedDebouncer?.Stop();
-            deviceChangedDebouncer = null;
+            lock (debouncerLock)
+            {
+                deviceChangedDebouncer?.Stop();
+                deviceChangedDebouncer = null;
+            }
             AudioEndpointRemovalArrivalCallback();
         }
 
         private void DefaultDeviceDebouncer()
         {
-            if (defaultDeviceDebouncer == null)
+            lock (debouncerLock)
             {
-                defaultDeviceDebouncer = new Timer(500);
-                defaultDeviceDebouncer.Elapsed += (s, e) => RefreshDefaultDevice();
-                defaultDeviceDebouncer.AutoReset = false;
-            }
+                if (defaultDeviceDebouncer == null)
+                {
+                    defaultDeviceDebouncer = new Timer(500);
+                    defaultDeviceDebouncer.Elapsed += (s, e) => RefreshDefaultDevice();
+                    defaultDeviceDebouncer.AutoReset = false;
+                }
 
-            defaultDeviceDebouncer.Stop();
-            defaultDeviceDebouncer.Start();
+                defaultDeviceDebouncer.Stop();
+                defaultDeviceDebouncer.Start();
+            }
         }
 
         private void RefreshDefaultDevice()
         {
-            defaultDeviceDebouncer?.Stop();
-            defaultDeviceDebouncer = null;
+            lock (debouncerLock)
+            {
+                defaultDeviceDebouncer?.Stop();
+                defaultDeviceDebouncer = null;
+            }
             RefreshDefaultDeviceIcon();
         }
 
