@@ -496,8 +496,9 @@ namespace ElmeZa.UI
         /// <summary>
         /// Each debouncer is a System.Timers.Timer with AutoReset off and is restarted on every
         /// event, so it fires once, 500 ms after the last event. Elapsed runs on a thread-pool
-        /// thread and nulls the field, so the next event creates a new timer. The device fields
-        /// are only touched under debouncerLock, since events also arrive on worker threads.
+        /// thread and nulls the field, so the next event creates a new timer. The timer fields and
+        /// propertyChangedList are only touched under debouncerLock, since events arrive on other
+        /// threads too.
         /// </summary>
         private readonly object debouncerLock = new object();
         Timer deviceChangedDebouncer;
@@ -564,9 +565,7 @@ namespace ElmeZa.UI
         
         private void ProfileChangedDebouncer(Guid audEndptUID, string propertyName)
         {
-            // The timer's Elapsed handler runs on a pool thread, so the list and the timer field
-            // are only touched under this lock.
-            lock (propertyChangedList)
+            lock (debouncerLock)
             {
                 if (profileChangedDebouncer == null)
                 {
@@ -589,7 +588,7 @@ namespace ElmeZa.UI
         private void CheckProfileProperty()
         {
             LogHelper.Trace();
-            lock (propertyChangedList)
+            lock (debouncerLock)
             {
                 profileChangedDebouncer?.Stop();
                 profileChangedDebouncer = null;
