@@ -58,7 +58,7 @@ namespace ElmeZa.UI.UserControls
                     break;
             }
 
-            if (stepPhase > 3)
+            if (stepPhase > stepPhaseMax)
             {
                 // Raised on every click past step 3 until the host removes the control.
                 RequestRemoval?.Invoke(this, EventArgs.Empty);
