@@ -58,17 +58,17 @@ namespace ElmeZa.UI.EffectControls
                 // writes nothing back.
                 Btn_Enable.IsChecked = result == 1;
             }
-            int result2 = 0;
-            if(_sdkService.GetProperty(_audioUid, propertyName_SmartVolume_Level, out result2)){
-                Slider_Level.Value = result2;
+            int level = 0;
+            if(_sdkService.GetProperty(_audioUid, propertyName_SmartVolume_Level, out level)){
+                Slider_Level.Value = level;
             }
-            int result3=0;
-            if(_sdkService.GetProperty(_audioUid,propertyName_SmartVolume_Mode, out result3))
+            int mode=0;
+            if(_sdkService.GetProperty(_audioUid,propertyName_SmartVolume_Mode, out mode))
             {
                 // A mode other than 0 or 1 leaves both radio buttons as they were.
-                if(result3==0)
+                if(mode==0)
                     RadioButton_Music_Mode.IsChecked = true;
-                else if(result3==1)
+                else if(mode==1)
                     RadioButton_Speech_Mode.IsChecked = true;
             }
         }

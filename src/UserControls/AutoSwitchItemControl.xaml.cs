@@ -69,10 +69,10 @@ namespace ElmeZa.UI.UserControls
 
             // Centers the dialog over the main window. For example, a 1000-wide main window and a
             // 400-wide dialog give an offset of 300.
-            double loftPosX = (mainWindowWidth - subWindow.Width) / 2;
-            double loftPosY = (mainWindowHeight - subWindow.Height) / 2;
-            subWindow.Left = Application.Current.MainWindow.Left + loftPosX;
-            subWindow.Top = Application.Current.MainWindow.Top + loftPosY;
+            double offsetPosX = (mainWindowWidth - subWindow.Width) / 2;
+            double offsetPosY = (mainWindowHeight - subWindow.Height) / 2;
+            subWindow.Left = Application.Current.MainWindow.Left + offsetPosX;
+            subWindow.Top = Application.Current.MainWindow.Top + offsetPosY;
 
             subWindow.Owner = prntWin;
             // ShowDialog blocks until the dialog closes, so the refresh below sees whatever the
