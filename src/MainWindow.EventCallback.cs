@@ -56,7 +56,7 @@ namespace ElmeZa.UI
         }
         public void RegisterEventDeviceState(FuncPtrDeviceState fnPtr)
         {
-            FnPtrDevState = new FuncPtrDeviceState(fnPtr);
+            FnPtrDevState = fnPtr;
         }
         FuncPtrDeviceState FnPtrDevState = null;
 
@@ -67,7 +67,7 @@ namespace ElmeZa.UI
         }
         public void RegisterEventDefaultDevice(FuncPtrDefaultDevice fnPtr)
         {
-            FnPtrDefaultDev = new FuncPtrDefaultDevice(fnPtr);
+            FnPtrDefaultDev = fnPtr;
         }
         FuncPtrDefaultDevice FnPtrDefaultDev = null;
 
@@ -78,7 +78,7 @@ namespace ElmeZa.UI
         }
         public void RegisterEventDefaultFormat(FuncPtrDefaultFormat fnPtr)
         {
-            FnPtrDefaultFmt = new FuncPtrDefaultFormat(fnPtr);
+            FnPtrDefaultFmt = fnPtr;
         }
         FuncPtrDefaultFormat FnPtrDefaultFmt = null;
 
@@ -89,7 +89,7 @@ namespace ElmeZa.UI
         }
         public void RegisterEventDeviceVolume(FuncPtrDeviceVolume fnPtr)
         {
-            FnPtrDevVol = new FuncPtrDeviceVolume(fnPtr);
+            FnPtrDevVol = fnPtr;
         }
         FuncPtrDeviceVolume FnPtrDevVol = null;
 
@@ -100,7 +100,7 @@ namespace ElmeZa.UI
         }
         public void RegisterEventEffectValue(FuncPtrEffectValue fnPtr)
         {
-            FnPtrEffectVal = new FuncPtrEffectValue(fnPtr);
+            FnPtrEffectVal = fnPtr;
         }
         FuncPtrEffectValue FnPtrEffectVal = null;
 
@@ -111,7 +111,7 @@ namespace ElmeZa.UI
         }
         public void RegisterEventAudioSession(FuncPtrAudioSession fnPtr)
         {
-            FnPtrAudSes = new FuncPtrAudioSession(fnPtr);
+            FnPtrAudSes = fnPtr;
         }
         FuncPtrAudioSession FnPtrAudSes = null;
 
@@ -122,7 +122,7 @@ namespace ElmeZa.UI
         }
         public void RegisterEventForegroundProcessInfo(FuncPtrForegroundProcessInfo fnPtr)
         {
-            FnPtrForegndInfo = new FuncPtrForegroundProcessInfo(fnPtr);
+            FnPtrForegndInfo = fnPtr;
         }
         FuncPtrForegroundProcessInfo FnPtrForegndInfo = null;
 
@@ -133,7 +133,7 @@ namespace ElmeZa.UI
         }
         public void RegisterEventPlaybackEnded(FuncPtrPlaybackEnded fnPtr)
         {
-            FnPtrPlaybackEnded = new FuncPtrPlaybackEnded(fnPtr);
+            FnPtrPlaybackEnded = fnPtr;
         }
         FuncPtrPlaybackEnded FnPtrPlaybackEnded = null;
 
@@ -184,13 +184,12 @@ namespace ElmeZa.UI
         /// </summary>
         private EventSettings CreateEventSettings(bool doReg)
         {
-            EventSettings evtSet = new EventSettings()
+            return new EventSettings()
             {
                 Callback = doReg ? EventCallbackFuncPtr : null,
                 UserData = doReg ?
                 new WindowInteropHelper(Window.GetWindow(this)).EnsureHandle() : IntPtr.Zero
             };
-            return evtSet;
         }
 
         private void RegisterCallbackFunction()
@@ -822,7 +821,7 @@ namespace ElmeZa.UI
         /// </summary>
         public void RegisterEventRefresh(FuncPtrRefresh fnPtr)
         {
-            FnPtrRefresh = new FuncPtrRefresh(fnPtr);
+            FnPtrRefresh = fnPtr;
         }
         public void UnregisterEventRefresh()
         {
@@ -834,7 +833,7 @@ namespace ElmeZa.UI
 
         public void RegisterEventRefreshEffect(FuncPtrRefreshEffect fnPtr)
         {
-            FnPtrRefreshEffect = new FuncPtrRefreshEffect(fnPtr);
+            FnPtrRefreshEffect = fnPtr;
         }
 
         public void UnregisterEventRefreshEffect()
