@@ -1365,7 +1365,7 @@ namespace ElmeZa.UI
             {
                 EndpointConsole consoleMoved = tempConsoleList.Find(x => x == epConsole);
                 int index = tempConsoleList.FindIndex(x => x == epConsole);
-                bool stateMachine = false;
+                bool isSwapped = false;
 
                 //Prevent have one item
                 if (tempConsoleList.Count == 1) return;
@@ -1377,7 +1377,7 @@ namespace ElmeZa.UI
                         int temp = consoleMoved.orderInCanvas;
                         consoleMoved.orderInCanvas = tempConsoleList[index + 1].orderInCanvas;
                         tempConsoleList[index + 1].orderInCanvas = temp;
-                        stateMachine = true;
+                        isSwapped = true;
                     }
                 }
                 else if (index == (tempConsoleList.Count - 1))
@@ -1387,7 +1387,7 @@ namespace ElmeZa.UI
                         int temp = consoleMoved.orderInCanvas;
                         consoleMoved.orderInCanvas = tempConsoleList[index - 1].orderInCanvas;
                         tempConsoleList[index - 1].orderInCanvas = temp;
-                        stateMachine = true;
+                        isSwapped = true;
                     }
                 }
                 else
@@ -1397,18 +1397,18 @@ namespace ElmeZa.UI
                         int temp = consoleMoved.orderInCanvas;
                         consoleMoved.orderInCanvas = tempConsoleList[index + 1].orderInCanvas;
                         tempConsoleList[index + 1].orderInCanvas = temp;
-                        stateMachine = true;
+                        isSwapped = true;
                     }
                     else if (Canvas.GetLeft(tempConsoleList[index - 1]) > Canvas.GetLeft(consoleMoved))
                     {
                         int temp = consoleMoved.orderInCanvas;
                         consoleMoved.orderInCanvas = tempConsoleList[index - 1].orderInCanvas;
                         tempConsoleList[index - 1].orderInCanvas = temp;
-                        stateMachine = true;
+                        isSwapped = true;
                     }
                 }
 
-                if (stateMachine)
+                if (isSwapped)
                 {
                     tempConsoleList = tempConsoleList.OrderBy(child => child.orderInCanvas).ToList();
 
